@@ -44,16 +44,16 @@ namespace MilaLia.Core
         public static void AutoAssignConnections(IEnumerable<string> connections)
         {
 
-            // Every string is normalized before Distinct, so entries that differ only in case or
-            // spacing collapse into one. Except drops blank entries.
+            // Every string is normalized before Distinct, which ignores case, so entries that differ
+            // only in case or spacing collapse into one. Except drops blank entries.
             var allConnections = connections.Select(cnn => NormalizeConnection(cnn))
                                             .Except(new[] { "" })
-                                            .Distinct();
+                                            .Distinct(StringComparer.OrdinalIgnoreCase);
 
-            // The "=master;" match relies on normalization having removed the space after each
-            // semicolon and lowercased the text. For example, "Data Source=x; Database=master;
-            // ..." becomes "data source=x;database=master;...".
-            var masterConnection = allConnections.FirstOrDefault(cnn => cnn.Contains("=master;"));
+            // The "=master;" match, in any case, relies on normalization having removed the space
+            // after each semicolon. For example, "Data Source=x; Database=Master; ..." becomes
+            // "Data Source=x;Database=Master;...".
+            var masterConnection = allConnections.FirstOrDefault(cnn => cnn.ToLower().Contains("=master;"));
             if (!string.IsNullOrWhiteSpace(masterConnection) && CanConnectTo(masterConnection))
                 SetConnectionString(BdItem.master, masterConnection);
 
@@ -89,10 +89,10 @@ namespace MilaLia.Core
 
         static string NormalizeConnection(string cnn)
         {
-            // Lowercasing makes comparisons case-insensitive. The loop repeats until the length
+            // Case is kept, since a password depends on it. The loop repeats until the length
             // stops changing, because one pass of Replace can leave new double spaces. For
             // example, four spaces become two after one pass and one after the next.
-            cnn = cnn.ToLower().Trim();
+            cnn = cnn.Trim();
             int cnnLength = cnn.Length;
             while (true)
             {
@@ -325,7 +325,7 @@ where type = 'U' and name = @markerTable", Parameter("@markerTable", markerTable
             // A 5-second timeout is added so that probing many candidates does not wait for the
             // default timeout on each dead server.
             if (!connection.Contains("Connection Timeout"))
-                connection += "Connection Timeout=5;";
+                connection += (connection.TrimEnd().EndsWith(";") ? "" : ";") + "Connection Timeout=5;";
 
             // The cache key is the string after the timeout suffix is added. Only successes are
             // cached, so an unreachable string is tried again on every call.
@@ -414,14 +414,9 @@ where type = 'U' and name = @markerTable", Parameter("@markerTable", markerTable
             {
                 cnnInsert.Open();
 
-                using (var cmmInsert = SetupCommand_NoTrans(cnnInsert, insert, 30 /* seconds */, parameters))
-                {
-                    cmmInsert.ExecuteNonQuery();
-                }
-
-                // scope_identity is read on the same open connection because its value exists only
-                // in that session's scope. A new connection would not see it.
-                using (var cmmLastInsertedId = SetupCommand_NoTrans(cnnInsert, "select cast(scope_identity() as int)", 30 /* seconds */, new[] { EmptyParam }))
+                // scope_identity is read in the insert's own batch because its value exists only
+                // in that scope. A later batch would not see it.
+                using (var cmmLastInsertedId = SetupCommand_NoTrans(cnnInsert, insert + "\r\nselect cast(scope_identity() as int)", 30 /* seconds */, parameters))
                 using (var reader = cmmLastInsertedId.ExecuteReader(CommandBehavior.CloseConnection))
                 using (var result = new DataTable())
                 {
@@ -580,8 +575,9 @@ where type = 'U' and name = @markerTable", Parameter("@markerTable", markerTable
         static T HandleResult<T>(object result)
         {
 
-            // A database NULL becomes default(T), for example 0 for int or null for string.
-            if (Convert.IsDBNull(result))
+            // A database NULL, or null when no row comes back, becomes default(T), for example 0
+            // for int or null for string.
+            if (result == null || Convert.IsDBNull(result))
                 return default(T);
 
             T tResult;

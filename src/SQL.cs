@@ -79,8 +79,8 @@ namespace MilaLia.Core
         /// <summary>
         /// Each item takes the first connection, in the order given, whose database holds that
         /// item's marker table, and a connection is given to at most one item. The master entry is
-        /// chosen separately as the first normalized string containing "=master;": "Data Source=.;
-        /// Database=Master;" becomes "data source=.;database=master;" and qualifies.
+        /// chosen separately as the first normalized string containing "=master;" in any case: "Data
+        /// Source=.; Database=Master;" becomes "Data Source=.;Database=Master;" and qualifies.
         /// </summary>
         public static void AutoAssignConnections(IEnumerable<string> connections)
         {
@@ -88,10 +88,10 @@ namespace MilaLia.Core
             var normalized = connections
                 .Select(cnn => NormalizeConnection(cnn))
                 .Except(new[] { "" })
-                .Distinct();
+                .Distinct(StringComparer.OrdinalIgnoreCase);
 
             //The master db is a little special because we have two options (local and remote)
-            var bestMaster = normalized.FirstOrDefault(cnn => cnn.Contains("=master;"));
+            var bestMaster = normalized.FirstOrDefault(cnn => cnn.ToLower().Contains("=master;"));
             // master is set only if that connection actually opens; otherwise the item keeps any
             // earlier value.
             if (!String.IsNullOrWhiteSpace(bestMaster) && CanConnectTo(bestMaster))
@@ -123,12 +123,12 @@ namespace MilaLia.Core
             }
         }
         /// <summary>
-        /// Only lowercases, trims, collapses repeated spaces and drops spaces after ';'. Other
-        /// spacing, such as around '=', is left alone.
+        /// Only trims, collapses repeated spaces and drops spaces after ';'. Case is kept, since a
+        /// password depends on it, and other spacing, such as around '=', is left alone.
         /// </summary>
         private static string NormalizeConnection(string cnn)
         {
-            cnn = cnn.ToLower().Trim();
+            cnn = cnn.Trim();
 
             //This will guarantee we strip out all the duping without handling invalid cases
             var oldLength = cnn.Length;
@@ -258,7 +258,7 @@ namespace MilaLia.Core
         {
             //Timeout if the connection can't open quickly
             if (connection.Contains("Connection Timeout") == false)
-                connection += "Connection Timeout=5;";
+                connection += (connection.TrimEnd().EndsWith(";") ? "" : ";") + "Connection Timeout=5;";
 
             //Save some time by only testing each connection once
             if (goodConnections.Contains(connection))
@@ -424,13 +424,10 @@ namespace MilaLia.Core
             using (var conn = new SqlConnection(cnn))
             {
                 conn.Open();
-                using (var cmd = SetupCommand_NoTrans(conn, insert, 30, parameters))
-                    cmd.ExecuteNonQuery();
-
-                // A second command on the same open connection reads scope_identity() cast to int.
-                // Disposing the reader closes the connection through
+                // The insert and scope_identity() cast to int run as one batch, the scope the new
+                // identity lives in. Disposing the reader closes the connection through
                 // CommandBehavior.CloseConnection.
-                using (var cmd1 = SetupCommand_NoTrans(conn, "select cast(scope_identity() as int)", 30, new[] { EmptyParam }))
+                using (var cmd1 = SetupCommand_NoTrans(conn, insert + "\r\nselect cast(scope_identity() as int)", 30, parameters))
                     using (var reader = cmd1.ExecuteReader(CommandBehavior.CloseConnection))
                         using (var dataTable = new DataTable())
                         {
@@ -622,13 +619,13 @@ namespace MilaLia.Core
         }
 
         /// <summary>
-        /// DBNull gives default(T), and a value already of type T is unboxed directly. Anything
-        /// else goes through Convert.ChangeType, so an int count read as S&lt;long&gt; becomes a
-        /// long.
+        /// DBNull, or null when no row comes back, gives default(T), and a value already of type T
+        /// is unboxed directly. Anything else goes through Convert.ChangeType, so an int count read
+        /// as S&lt;long&gt; becomes a long.
         /// </summary>
         static private T HandleResult<T>(object result)
         {
-            if (Convert.IsDBNull(result))
+            if (result == null || Convert.IsDBNull(result))
                 return default(T);
 
             if (result is T)

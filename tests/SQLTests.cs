@@ -38,10 +38,10 @@ namespace MilaLia.Core.Tests
             SQL.X(Cnn("autob"), "create table _NomeBdIdent (id int); create table _NomeBdMisi (id int)", SQL.EmptyParam);
             SQL.X(Cnn("master"), "create table _NomeBdCorreio (id int)", SQL.EmptyParam);
 
-            SQL.AutoAssignConnections(new[] { Dead, $"Data Source={Server};  Database=Master;  User Id=u; Password=p;", Cnn("autoa"), " " + Cnn("AutoA").ToUpper(), Cnn("autob"), "" });
+            SQL.AutoAssignConnections(new[] { Dead, $"Data Source={Server};  Database=Master;  User Id=u; Password=P;", Cnn("autoa"), " " + Cnn("AutoA").ToUpper(), Cnn("autob"), "" });
 
-            var normalized = "data source=" + Server + ";database={0};user id=u;password=p;";
-            Assert.Equal(string.Format(normalized, "master"), SQL.GetConnectionString(BdItem.master));
+            var normalized = "Data Source=" + Server + ";Database={0};User Id=u;Password=p;";
+            Assert.Equal($"Data Source={Server};Database=Master;User Id=u;Password=P;", SQL.GetConnectionString(BdItem.master));
             Assert.Equal(string.Format(normalized, "autoa"), SQL.GetConnectionString(BdItem.Ident));
             Assert.Equal(string.Format(normalized, "autob"), SQL.GetConnectionString(BdItem.MISI));
             Assert.Equal("", SQL.GetConnectionString(BdItem.Correio));
@@ -67,6 +67,7 @@ namespace MilaLia.Core.Tests
             Assert.Equal("", SQL.GetConnectionString(BdItem.CIBE));
             Assert.False(SQL.CanConnectTo(BdItem.CIBE));
             Assert.False(SQL.CanConnectTo(Dead));
+            Assert.True(SQL.CanConnectTo($"User Id=u; Password=p; Database=pools; Data Source={Server}"));
 
             SQL.SetConnectionString(BdItem.EFA, Cnn("pools"));
             SQL.SetConnectionString(BdItem.FormModular, Dead);
@@ -143,6 +144,7 @@ namespace MilaLia.Core.Tests
 
             Assert.Equal(7L, SQL.S<long>(cnn, "select @a + @b", SQL.Parameter("@a", 3), SQL.Parameter("@b", 4)));
             Assert.Equal(0, SQL.S<int>(cnn, "select @n", SQL.Parameter<string>("@n", null)));
+            Assert.Equal(0, SQL.S<int>(cnn, "select 1 where 1 = 0", SQL.EmptyParam));
             Assert.Null(SQL.S<string>(cnn, "select @n", SQL.Parameter<string>("@n", null)));
         }
 

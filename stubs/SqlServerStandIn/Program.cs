@@ -36,7 +36,9 @@ class Session(NetworkStream stream, string dataFolder)
     {
         (new(@"\bset\s+xact_abort\s+(on|off)\b;?", RegexOptions.IgnoreCase), ""),
         (new(@"\bsysobjects\b", RegexOptions.IgnoreCase), "(select name, 'U' as type from sqlite_master where type = 'table')"),
-        (new(@"\bscope_identity\(\)", RegexOptions.IgnoreCase), "last_insert_rowid()"),
+        // T-SQL lets I leave out the ';' between the insert and its select; SQLite does not.
+        (new(@"\r\n(?=select cast\(scope_identity\(\))", RegexOptions.IgnoreCase), ";\r\n"),
+        (new(@"\bscope_identity\(\)", RegexOptions.IgnoreCase), "nullif(last_insert_rowid(), 0)"),
         (new(@"\bint\s+identity\b(\s*\(\s*\d+\s*,\s*\d+\s*\))?(\s+primary\s+key)?", RegexOptions.IgnoreCase), "integer primary key autoincrement"),
     };
     // The first pattern that matches a column's declared (or, without one, stored) type gives its TDS type.
@@ -184,10 +186,15 @@ class Session(NetworkStream stream, string dataFolder)
         return !text ? bytes : (type is 0xE7 or 0xEF ? Ucs2 : Ansi).GetString(bytes);
     }
 
+    // scope_identity() covers one batch, as in SQL Server: the last rowid is set to 0 at the start.
+    [System.Runtime.InteropServices.DllImport("e_sqlite3")]
+    static extern void sqlite3_set_last_insert_rowid(IntPtr db, long rowid);
+
     // The begin/commit tran wrapper runs its text in one SQLite transaction, rolled back when a
     // statement fails; without it each statement commits by itself.
     MemoryStream Execute(string sql, List<SqliteParameter> parameters, bool rpc)
     {
+        sqlite3_set_last_insert_rowid(db!.Handle!.DangerousGetHandle(), 0);
         var (w, body) = Writer();
         var wrapped = Wrapper.Match(sql);
         sql = Translations.Aggregate(wrapped.Success ? wrapped.Groups[1].Value : sql, (s, t) => t.Item1.Replace(s, t.Item2));
