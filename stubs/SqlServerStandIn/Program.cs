@@ -36,7 +36,7 @@ class Session(NetworkStream stream, string dataFolder)
     {
         (new(@"\bset\s+xact_abort\s+(on|off)\b;?", RegexOptions.IgnoreCase), ""),
         (new(@"\bsysobjects\b", RegexOptions.IgnoreCase), "(select name, 'U' as type from sqlite_master where type = 'table')"),
-        // T-SQL lets I leave out the ';' between the insert and its select; SQLite does not.
+        // SQLite needs a ';' between I's insert and its scope_identity() select, where T-SQL needs none.
         (new(@"\r\n(?=select cast\(scope_identity\(\))", RegexOptions.IgnoreCase), ";\r\n"),
         (new(@"\bscope_identity\(\)", RegexOptions.IgnoreCase), "nullif(last_insert_rowid(), 0)"),
         (new(@"\bint\s+identity\b(\s*\(\s*\d+\s*,\s*\d+\s*\))?(\s+primary\s+key)?", RegexOptions.IgnoreCase), "integer primary key autoincrement"),
