@@ -170,8 +170,8 @@ namespace MilaLia.Core
 
             if (bdNames.Contains("master"))
             {
-                var cnn1 = CNN_TEMPLATE.FormatWith(server, "master", GetSecurityToken(server, "master"));
-                SetConnectionString(BdItem.master, cnn1);
+                var masterConnection = CNN_TEMPLATE.FormatWith(server, "master", GetSecurityToken(server, "master"));
+                SetConnectionString(BdItem.master, masterConnection);
             }
         }
 
@@ -427,8 +427,8 @@ namespace MilaLia.Core
                 // The insert and scope_identity() cast to int run as one batch, the scope the new
                 // identity lives in. Disposing the reader closes the connection through
                 // CommandBehavior.CloseConnection.
-                using (var cmd1 = SetupCommand_NoTrans(conn, insert + "\r\nselect cast(scope_identity() as int)", 30, parameters))
-                    using (var reader = cmd1.ExecuteReader(CommandBehavior.CloseConnection))
+                using (var cmd = SetupCommand_NoTrans(conn, insert + "\r\nselect cast(scope_identity() as int)", 30, parameters))
+                    using (var reader = cmd.ExecuteReader(CommandBehavior.CloseConnection))
                         using (var dataTable = new DataTable())
                         {
                             dataTable.Load(reader);
@@ -455,9 +455,9 @@ namespace MilaLia.Core
         /// </summary>
         public static DataTable Q(BdItem bd, string sql, SqlParameter parameter1, params SqlParameter[] parameters)
         {
-            var parameters1 = parameters.ToList();
-            parameters1.Add(parameter1);
-            return Query(bd, sql, parameters1);
+            var allParams = parameters.ToList();
+            allParams.Add(parameter1);
+            return Query(bd, sql, allParams);
         }
         public static DataTable Q(string cnn, string sql, SqlParameter parameter)
         {
@@ -465,9 +465,9 @@ namespace MilaLia.Core
         }
         public static DataTable Q(string cnn, string sql, SqlParameter parameter1, params SqlParameter[] parameters)
         {
-            var parameters1 = parameters.ToList();
-            parameters1.Add(parameter1);
-            return Query(cnn, sql, parameters1);
+            var allParams = parameters.ToList();
+            allParams.Add(parameter1);
+            return Query(cnn, sql, allParams);
         }
 
         /// <summary>
@@ -480,9 +480,9 @@ namespace MilaLia.Core
         }
         public static DataTable Q(BdItem bd, string sql, int timeoutSeconds, SqlParameter parameter1, params SqlParameter[] parameters)
         {
-            var parameters1 = parameters.ToList();
-            parameters1.Add(parameter1);
-            return Query(bd, sql, parameters1, timeoutSeconds);
+            var allParams = parameters.ToList();
+            allParams.Add(parameter1);
+            return Query(bd, sql, allParams, timeoutSeconds);
         }
         public static DataTable Q(string cnn, string sql, int timeoutSeconds, SqlParameter parameter)
         {
@@ -490,9 +490,9 @@ namespace MilaLia.Core
         }
         public static DataTable Q(string cnn, string sql, int timeoutSeconds, SqlParameter parameter1, params SqlParameter[] parameters)
         {
-            var parameters1 = parameters.ToList();
-            parameters1.Add(parameter1);
-            return Query(cnn, sql, parameters1, timeoutSeconds);
+            var allParams = parameters.ToList();
+            allParams.Add(parameter1);
+            return Query(cnn, sql, allParams, timeoutSeconds);
         }
 
         /// <summary>
@@ -505,9 +505,9 @@ namespace MilaLia.Core
         }
         public static void X(BdItem bd, string sql, SqlParameter parameter1, params SqlParameter[] parameters)
         {
-            var parameters1 = parameters.ToList();
-            parameters1.Add(parameter1);
-            Execute(bd, sql, 30, parameters1);
+            var allParams = parameters.ToList();
+            allParams.Add(parameter1);
+            Execute(bd, sql, 30, allParams);
         }
         public static void X(string cnn, string sql, SqlParameter parameter)
         {
@@ -515,9 +515,9 @@ namespace MilaLia.Core
         }
         public static void X(string cnn, string sql, SqlParameter parameter1, params SqlParameter[] parameters)
         {
-            var parameters1 = parameters.ToList();
-            parameters1.Add(parameter1);
-            Execute(cnn, sql, 30, parameters1);
+            var allParams = parameters.ToList();
+            allParams.Add(parameter1);
+            Execute(cnn, sql, 30, allParams);
         }
 
         public static void X(BdItem bd, string sql, int timeoutSeconds, IEnumerable<SqlParameter> parameters)
@@ -549,9 +549,9 @@ namespace MilaLia.Core
         }
         public static T S<T>(BdItem bd, string sql, SqlParameter parameter1, params SqlParameter[] parameters)
         {
-            var parameters1 = parameters.ToList();
-            parameters1.Add(parameter1);
-            return Scalar<T>(bd, sql, parameters1);
+            var allParams = parameters.ToList();
+            allParams.Add(parameter1);
+            return Scalar<T>(bd, sql, allParams);
         }
         public static T S<T>(string cnn, string sql, SqlParameter parameter)
         {
@@ -559,9 +559,9 @@ namespace MilaLia.Core
         }
         public static T S<T>(string cnn, string sql, SqlParameter parameter1, params SqlParameter[] parameters)
         {
-            var parameters1 = parameters.ToList();
-            parameters1.Add(parameter1);
-            return Scalar<T>(cnn, sql, parameters1);
+            var allParams = parameters.ToList();
+            allParams.Add(parameter1);
+            return Scalar<T>(cnn, sql, allParams);
         }
 
         //-- Database interaction methods
@@ -623,7 +623,7 @@ namespace MilaLia.Core
         /// is unboxed directly. Anything else goes through Convert.ChangeType, so an int count read
         /// as S&lt;long&gt; becomes a long.
         /// </summary>
-        static private T HandleResult<T>(object result)
+        private static T HandleResult<T>(object result)
         {
             if (result == null || Convert.IsDBNull(result))
                 return default(T);
@@ -687,7 +687,7 @@ namespace MilaLia.Core
             var cmd = new SqlCommand(sql, cnn);
             if (parameters != null)
                 foreach (var parameter in parameters)
-                    if (!(parameter.ParameterName == IGNORE_THIS))
+                    if (parameter.ParameterName != IGNORE_THIS)
                     {
                         cmd.Parameters.Add(parameter.ParameterName, parameter.SqlDbType);
                         cmd.Parameters[parameter.ParameterName].Value = (parameter.Value == null) ? DBNull.Value : parameter.Value;
@@ -710,7 +710,7 @@ namespace MilaLia.Core
             cmd.CommandTimeout = timeoutSeconds;
             if (parameters != null)
                 foreach (var parameter in parameters)
-                    if (!(parameter.ParameterName == IGNORE_THIS))
+                    if (parameter.ParameterName != IGNORE_THIS)
                     {
                         cmd.Parameters.Add(parameter.ParameterName, parameter.SqlDbType);
                         cmd.Parameters[parameter.ParameterName].Value = (parameter.Value == null) ? DBNull.Value : parameter.Value;
